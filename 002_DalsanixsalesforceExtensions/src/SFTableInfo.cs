@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Text;
-using Dalsanix.SalesforceTools.SFPartner;
+using Dalsanix.Salesforce.Tools.SFPartner;
 using Dalsanix.salesforceExtensions;
 
 namespace Dalsanix.salesforceExtensions

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Dalsanix.SalesforceTools.SFPartner;
+using Dalsanix.Salesforce.Tools.SFPartner;
 
 namespace Dalsanix.salesforceExtensions
 {

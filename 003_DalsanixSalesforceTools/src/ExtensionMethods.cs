@@ -8,7 +8,8 @@ namespace Dalsanix.SalesforceTools
     using System.Xml;
     using System.Collections.Generic;
     using System.Globalization;
-    using Dalsanix.SalesforceTools.SFPartner;
+    using Dalsanix.Salesforce.Tools;
+    using Dalsanix.Salesforce.Tools.SFPartner;
 
     #endregion
 

@@ -4,7 +4,8 @@ namespace Dalsanix.SalesforceTools
 
     using System;
     using System.Text.RegularExpressions;
-    using Dalsanix.SalesforceTools.SFPartner;
+    using Dalsanix.Salesforce.Tools;
+    using Dalsanix.Salesforce.Tools.SFPartner;
 
     #endregion
 

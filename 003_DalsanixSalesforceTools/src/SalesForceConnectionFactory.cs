@@ -2,6 +2,8 @@ namespace Dalsanix.SalesforceTools
 {
     #region Namespaces
 
+    using Dalsanix.Salesforce.Tools;
+
     #endregion
 
     public static class SalesForceConnectionFactory
