@@ -1,4 +1,5 @@
-// Starts the stand-ins the tests talk to: a Salesforce org on the port that App.config's Url names.
+// Starts the stand-ins the tests talk to: a Salesforce org on the port that App.config's Url names,
+// and SQL Server on a free port with a temporary SQLite file.
 using System;
 using System.IO;
 using System.Text.Json;
@@ -7,6 +8,7 @@ using Dalsanix.Salesforce.Tools;
 using Dalsanix.Salesforce.Tools.SFPartner;
 using Microsoft.AspNetCore.Builder;
 using SalesforceStandIn;
+using SqlServerStandIn;
 using Xunit;
 
 namespace Dalsanix.Tests
@@ -27,6 +29,8 @@ namespace Dalsanix.Tests
 
         private readonly string m_OrgFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "-org.json");
         private readonly WebApplication m_Salesforce;
+        private readonly string m_SqlFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
+        private readonly TdsServer m_Sql;
 
         public StandInFixture()
         {
@@ -40,8 +44,13 @@ namespace Dalsanix.Tests
             {
                 throw new InvalidOperationException("testhost.dll.config must point the Url at localhost, not " + url);
             }
-            m_Salesforce = Program.Start(Org, "https://" + url.Authority);
+            m_Salesforce = SalesforceStandIn.Program.Start(Org, "https://" + url.Authority);
+            m_Sql = new TdsServer(0, m_SqlFile);
+            m_Sql.Start();
+            ConnectionString = String.Format("Server=127.0.0.1,{0};Database=test;User ID=sa;Password=x;Encrypt=false", m_Sql.Port);
         }
+
+        public string ConnectionString { get; private set; }
 
         public DateTime Today { get; } = DateTime.Today;
 
@@ -109,6 +118,8 @@ namespace Dalsanix.Tests
             m_Salesforce.StopAsync().Wait();
             ((IDisposable)m_Salesforce).Dispose();
             File.Delete(m_OrgFile);
+            m_Sql.Dispose();
+            File.Delete(m_SqlFile);
         }
     }
 }
