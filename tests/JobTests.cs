@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Text.Json.Nodes;
 using Dalsanix.Salesforce.SSISDownload;
@@ -110,6 +111,32 @@ namespace Dalsanix.Tests
             Assert.Equal("Changed", Scalar(String.Format("select Name from [{0}] where Id = @id", name), StandInFixture.Id(3)));
             Assert.Equal(99.5m, Scalar(String.Format("select Amount from [{0}] where Id = @id", name), StandInFixture.Id(3)));
             Assert.Null(Scalar(String.Format("select object_id from sys.objects where name = 'stagingupdate_{0}'", name)));
+        }
+
+        [Fact]
+        public void UpdateAndRefreshOnAFinnishMachineSendInvariantTimes()
+        {
+            OrgObject o = m_Fixture.AddObject("Finnish", 10);
+            Run("Finnish", false, rp => TableRefresher.Refresh(rp, ""));
+            lock (m_Fixture.Org)
+            {
+                o.Records[3]["Name"] = "Changed";
+                o.Records[3]["SystemModstamp"] = DateTime.UtcNow.ToString("o");
+                o.Records.Add(NewRecord(10, m_Fixture.Today.AddDays(-10).AddMinutes(30)));
+            }
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+            try
+            {
+                Run("Finnish", false, rp => TableUpdater.Update(rp, false));
+                Run("Finnish", false, rp => TableRefresher.Refresh(rp, ""));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal("Changed", Scalar("select Name from [Finnish] where Id = @id", StandInFixture.Id(3)));
+            Assert.Equal(11, Convert.ToInt32(Scalar("select count(*) from [Finnish]")));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Dalsanix.Salesforce.Tools;
@@ -76,6 +77,8 @@ namespace Dalsanix.Tests
             public string Left { get; set; }
             [SalesforceColumn(true)]
             public string Kept { get; set; }
+            [SalesforceColumn]
+            public decimal Amount { get; set; }
         }
 
         private class Unmarked : ISalesforceEntity
@@ -85,10 +88,20 @@ namespace Dalsanix.Tests
         [Fact]
         public void ToSObjectWritesTheAttributedProperties()
         {
-            sObject o = new Contact { Key = "003000000000001AAA", City = "Oslo Norway", Birthdate = new DateTime(2012, 3, 5, 14, 30, 0) }.ToSObject();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            sObject o;
+            try
+            {
+                o = new Contact { Key = "003000000000001AAA", City = "Oslo Norway", Birthdate = new DateTime(2012, 3, 5, 14, 30, 0), Amount = 1.5m }.ToSObject();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.Equal("Contact", o.type);
             Assert.Equal("003000000000001AAA", o.Id);
-            Assert.Equal(new[] { "Id=003000000000001AAA", "City=Oslo ", "LeadSource=Web", "Birthdate=2012-03-05", "Kept=" }, o.Any.Select(e => e.Name + "=" + e.InnerText));
+            Assert.Equal(new[] { "Id=003000000000001AAA", "City=Oslo ", "LeadSource=Web", "Birthdate=2012-03-05", "Kept=", "Amount=1.5" }, o.Any.Select(e => e.Name + "=" + e.InnerText));
             Assert.Throws<InvalidOperationException>(() => new Unmarked().ToSObject());
         }
 

@@ -69,8 +69,14 @@ namespace Dalsanix.Salesforce.Tools
         /// </summary>
         public void Dispose()
         {
-            m_SFService.logout();
-            m_SFService.Dispose();
+            try
+            {
+                m_SFService.logout();
+            }
+            finally
+            {
+                m_SFService.Dispose();
+            }
         }
 
         public SFPartner.SforceService SalesForceService

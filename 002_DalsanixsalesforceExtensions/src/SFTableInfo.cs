@@ -132,7 +132,9 @@ namespace Dalsanix.salesforceExtensions
                             return (maxLength == -1);
                         }
                         else {
-                            return (maxLength == MaxLength);
+                            // A restricted picklist is created widened or at 255, so the
+                            // created script gives the length to compare.
+                            return GetSqlServerCreateTableString().EndsWith(String.Format("({0})", maxLength));
                         }
                     }
             }
@@ -169,7 +171,7 @@ namespace Dalsanix.salesforceExtensions
                             return (maxLength == -1);
                         }
                         else {
-                            return (MaxLength <= maxLength);
+                            return (MaxLength <= maxLength) || GetSqlServerCreateTableString().EndsWith(String.Format("({0})", maxLength));
                         }
                     }
             }

@@ -51,7 +51,7 @@ namespace Dalsanix.salesforceExtensions
             _toSqlDBTypes.Add(fieldType.id,SqlDbType.NVarChar);
             _toSqlDBTypes.Add(fieldType.@int,SqlDbType.Int);
             _toSqlDBTypes.Add(fieldType.multipicklist,SqlDbType.NVarChar);
-            // Percent maps to Float here and to float in the .NET map; these two must agree for
+            // Percent maps to Float here and to double in the .NET map; these two must agree for
             // loaded rows to fit.
             _toSqlDBTypes.Add(fieldType.percent,SqlDbType.Float);
             _toSqlDBTypes.Add(fieldType.phone,SqlDbType.NVarChar);
@@ -77,7 +77,7 @@ namespace Dalsanix.salesforceExtensions
             _toTypes.Add(fieldType.id,typeof (string));
             _toTypes.Add(fieldType.@int,typeof (int));
             _toTypes.Add(fieldType.multipicklist,typeof (string));
-            _toTypes.Add(fieldType.percent,typeof (float));
+            _toTypes.Add(fieldType.percent,typeof (double));
             _toTypes.Add(fieldType.phone,typeof (string));
             _toTypes.Add(fieldType.picklist,typeof (string));
             _toTypes.Add(fieldType.reference,typeof (string));

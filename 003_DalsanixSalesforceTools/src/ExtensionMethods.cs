@@ -115,7 +115,7 @@ namespace Dalsanix.SalesforceTools
                 return ToYYYYMMDD(dt);
             }
 
-            string val = (valRaw ?? string.Empty).ToString();
+            string val = Convert.ToString(valRaw ?? string.Empty, CultureInfo.InvariantCulture);
             return val;
         }
 

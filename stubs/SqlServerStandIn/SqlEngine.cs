@@ -254,7 +254,9 @@ insert into sys_types select * from (values ('nvarchar',231,231,8000,0,0), ('cha
             foreach (string o in m.Groups[7].Value.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] kv = o.Split('=');
-                opt[kv[0].Trim()] = kv.Length > 1 ? kv[1].Trim().ToUpperInvariant() : "ON";
+                // Inside WITH ( ) every option takes a value; a bare one is the legacy unbracketed form.
+                if (kv.Length < 2) throw new SqlError(102, String.Format("Incorrect syntax near '{0}'.", kv[0].Trim()));
+                opt[kv[0].Trim()] = kv[1].Trim().ToUpperInvariant();
             }
             Func<string, bool, bool> on = (k, def) => opt.ContainsKey(k) ? opt[k] == "ON" : def;
             string space = m.Groups[8].Success ? Unq(m.Groups[8].Value) : "PRIMARY";

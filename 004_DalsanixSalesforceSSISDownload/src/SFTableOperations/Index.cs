@@ -221,7 +221,7 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
             // nothing.
             if (ignore_dup_key)
             {
-                _relationalIndexOptions.Add("IGNORE_DUP_KEY");
+                _relationalIndexOptions.Add("IGNORE_DUP_KEY = ON");
             }
             if (fill_factor != 0)
             {
@@ -229,7 +229,7 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
             }
             if (is_padded)
             {
-                _relationalIndexOptions.Add("PAD_INDEX");
+                _relationalIndexOptions.Add("PAD_INDEX = ON");
             }
             if (!all_page_locks)
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Data;
+using System.Globalization;
 using System.Text;
 using System.Data.SqlClient;
 
@@ -76,8 +77,8 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
 
                     // The local query needs a SQL Server literal, while the CRM query needs an ISO
                     // 8601 time with a UTC offset, so the same instant is formatted twice.
-                    string sfStartTime = LastLoad.ToString("yyyy-MM-dd HH:mm:ss");
-                    string soapStartTime = LastLoad.ToString("yyyy-MM-ddTHH:mm:sszzz");
+                    string sfStartTime = LastLoad.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    string soapStartTime = LastLoad.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
 
                     // Ids already held locally inside the window; every later path skips rows
                     // whose Id is in this set.

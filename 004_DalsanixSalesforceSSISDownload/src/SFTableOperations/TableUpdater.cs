@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using System.Text;
 using Dalsanix.Salesforce.SSISDownload;
 using System.IO;
@@ -61,11 +62,11 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                 // The outer Format is nested. The inner one escapes {{0}} so the outer one fills
                 // it with the date, and "where" follows the select text with no separator.
                 string query = string.Format(string.Format("{0}where {1} >= {{0}}", rp.SFTableInfo.GenerateSelectAll(), ModifiedDateFieldName)
-                                                        , dt.ToString("yyyy-MM-ddTHH:mm:sszzz"));
+                                                        , dt.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture));
 
                 // The zzz specifier writes the local UTC offset, so 10:15 at +01:00 becomes
                 // ...T10:15:00+01:00.
-                string countquery = string.Format("Select COUNT() from {0} where {1} >= {2}", rp.SFTableInfo.TableName, ModifiedDateFieldName, dt.ToString("yyyy-MM-ddTHH:mm:sszzz"));
+                string countquery = string.Format("Select COUNT() from {0} where {1} >= {2}", rp.SFTableInfo.TableName, ModifiedDateFieldName, dt.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture));
 
                 cmd.CommandText = rp.SFTableInfo.GenerateCreateUpdateStagingTable();
                 cmd.ExecuteNonQuery();
