@@ -11,7 +11,7 @@ namespace Dalsanix.Salesforce.Tools
     {
 
         private SFPartner.LoginResult m_LoginResult;
-        private string m_SFSession;
+        private string m_SFInstance;
         private SFPartner.SforceService m_SFService;
 
         private void AssertLoggedIn()
@@ -23,14 +23,14 @@ namespace Dalsanix.Salesforce.Tools
         }
 
         /// <summary>
-        /// Holds the host taken from the server URL, not the session id.
+        /// The host taken from the server URL at login.
         /// </summary>
         public string SFInstance
         {
             get
             {
                 AssertLoggedIn();
-                return m_SFSession;
+                return m_SFInstance;
             }
         }
 
@@ -60,7 +60,7 @@ namespace Dalsanix.Salesforce.Tools
             System.Text.RegularExpressions.Match m;
 
             m = re.Match(m_SFService.Url);
-            m_SFSession = m.Groups[1].Value;
+            m_SFInstance = m.Groups[1].Value;
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace Dalsanix.SalesforceTools
 
         private SforceService m_SFService;
         private LoginResult m_LoginResult;
-        private string m_SFSession;
+        private string m_SFInstance;
 
         #endregion Fields
 
@@ -30,11 +30,10 @@ namespace Dalsanix.SalesforceTools
         /// </summary>
         public string SFInstance
         {   
-            // Returns the host captured by Login, not the session id.
             get
             {
                 AssertLoggedIn();
-                return m_SFSession;
+                return m_SFInstance;
             }
         }
 
@@ -74,7 +73,7 @@ namespace Dalsanix.SalesforceTools
             m_SFService.Url = m_LoginResult.serverUrl;
             Regex expression = new Regex(@"https://(.*)/services");
             Match match = expression.Match(m_SFService.Url);
-            m_SFSession = match.Groups[1].Value;
+            m_SFInstance = match.Groups[1].Value;
         }
 
         public void Dispose()

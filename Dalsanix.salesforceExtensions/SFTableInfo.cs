@@ -35,7 +35,7 @@ namespace Dalsanix.salesforceExtensions
         /// \tDecimal(18,2)" for a currency field with precision 18 and scale 2.
         /// </summary>
         public string GetSqlServerCreateTableString() {
-            string name;
+            string suffix;
             SqlDbType sqlType = SFTypeConverter.ConvertToSqlDBType(Type);
             string dataType = sqlType.ToString();
             switch (sqlType) {
@@ -46,57 +46,57 @@ namespace Dalsanix.salesforceExtensions
                 case SqlDbType.Text:
                 case SqlDbType.TinyInt:
                     // These types take no length or precision suffix.
-                    name = "";
+                    suffix = "";
                     break;
                 case SqlDbType.Decimal:
-                    name = String.Format("({0},{1})", NumericPrecision, NumericScale);
+                    suffix = String.Format("({0},{1})", NumericPrecision, NumericScale);
                     break;
                 case SqlDbType.VarBinary:
-                    name = "(max)";
+                    suffix = "(max)";
                     break;
                 default:
                     if (Type == fieldType.time ) {
-                        name = "(40)";
+                        suffix = "(40)";
                     }
                     else {
                         // Text lengths above 512 become (max); a 600-length field gives
                         // NVarChar(max).
                         if (MaxLength > 512) {
-                            name = "(max)";
+                            suffix = "(max)";
                         }
                         else {
                             // For a restricted picklist the column is widened to the longest
                             // allowed value when that exceeds the stated length, so every value
                             // fits.
                             if (m_BaseField.restrictedPicklist) {
-                                int longestName = 0;
+                                int longestValue = 0;
                                 if (m_BaseField.picklistValues != null && m_BaseField.picklistValues.Length > 0) {
                                     foreach (PicklistEntry entry in m_BaseField.picklistValues) {
-                                        if (entry.value.Length > longestName) {
-                                            longestName = entry.value.Length;
+                                        if (entry.value.Length > longestValue) {
+                                            longestValue = entry.value.Length;
                                         }
                                     }
-                                    if (longestName > MaxLength) {
-                                        name = String.Format("({0})",longestName);
+                                    if (longestValue > MaxLength) {
+                                        suffix = String.Format("({0})",longestValue);
                                     }
                                     else {
-                                        name = String.Format("({0})", MaxLength);
+                                        suffix = String.Format("({0})", MaxLength);
                                     }
                                 }
                                 else {
                                     // A restricted picklist with no listed values falls back to
                                     // 255 characters.
-                                    name = "(255)";
+                                    suffix = "(255)";
                                 }
                             }
                             else {
-                                name = String.Format("({0})", MaxLength);
+                                suffix = String.Format("({0})", MaxLength);
                             }
                         }
                     }
                     break;
             }
-            return String.Format("[{0}] \t{1}{2}", Name, dataType, name);
+            return String.Format("[{0}] \t{1}{2}", Name, dataType, suffix);
         }
 
         /// <summary>

@@ -84,27 +84,27 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                 }
                 Index currIndex = dicIndexes[index_id];
 
-                string Column_name = reader["column_name"].ToString();
+                string column_name = reader["column_name"].ToString();
 
                 // A nonzero partition_ordinal marks the column the index is partitioned on.
                 if (reader["partition_ordinal"].ToString() != "0")
                 {
-                    currIndex.PartitionColumn = Column_name;
+                    currIndex.PartitionColumn = column_name;
                 }
 
-                int keyOb = int.Parse(reader["key_ordinal"].ToString());
+                int key_ordinal = int.Parse(reader["key_ordinal"].ToString());
                 bool keyDesc = (bool)reader["is_descending_key"];
                 bool included_column = (bool)reader["is_included_column"];
 
                 // A key_ordinal of 0 means the column is not a key, so only key columns get a
                 // position.
-                if (keyOb != 0)
+                if (key_ordinal != 0)
                 {
-                    currIndex.AddColumn(keyOb, Column_name, keyDesc);
+                    currIndex.AddColumn(key_ordinal, column_name, keyDesc);
                 }
                 if (included_column)
                 {
-                    currIndex.AddIncludedColumn(Column_name);
+                    currIndex.AddIncludedColumn(column_name);
                 }
 
             }

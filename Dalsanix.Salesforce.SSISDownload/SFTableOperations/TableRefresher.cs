@@ -111,12 +111,12 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                     }
                     else
                     {
-                        QueryResult result1 = rp.SalesForceConnection.SalesForceService.query(checkCountQuery);
+                        QueryResult countResult = rp.SalesForceConnection.SalesForceService.query(checkCountQuery);
                         // newSfRecords stays 0 when the count query returns nothing, which sends
                         // small or empty results to the standard API.
-                        if (result1.size > 0)
+                        if (countResult.size > 0)
                         {
-                            newSfRecords = result1.size;
+                            newSfRecords = countResult.size;
                         }
 
                         // decide how many to update based on record count
@@ -163,16 +163,15 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
             StringBuilder Fields = new StringBuilder();
             InsertStmt.AppendFormat("Insert into [{0}]", rp.SFTableInfo.TableName);
             InsertStmt.AppendLine("(");
-            // first becomes true after the first column, so commas go only between names.
-            bool first = false;
+            bool needsComma = false;
             foreach (string fieldName in rp.SFTableInfo.ColumnNames)
             {
-                if (first)
+                if (needsComma)
                 {
                     Fields.Append(",");
                 }
                 Fields.Append(fieldName);
-                first = true;
+                needsComma = true;
             }
             InsertStmt.AppendLine(Fields.ToString());
             InsertStmt.AppendLine(")");
@@ -208,16 +207,16 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
             DateTime start, Dictionary<string, bool> Ids)
         {
             ISalesForceConnection sfConn = rp.SalesForceConnection;
-            string bulkPath = String.Format("{0}/{1}Refresh.csv", rp.BulkPath, rp.SFTableInfo.TableName);
+            string fileName = String.Format("{0}/{1}Refresh.csv", rp.BulkPath, rp.SFTableInfo.TableName);
             // Deletes any earlier file first so a leftover from a failed run is never read as this
             // download.
-            if (File.Exists(bulkPath)) File.Delete(bulkPath);
+            if (File.Exists(fileName)) File.Delete(fileName);
             SForceServiceExtensionMethods.ExecuteBlockingQuery(sfConn, rp.SFTableInfo.TableName,
                 ConcurrencyMode.Parallel,
                 query,  // filters records to be downloaded
                 30000,
-                bulkPath);
-            using (TextReader reader = new StreamReader(bulkPath))
+                fileName);
+            using (TextReader reader = new StreamReader(fileName))
             {
                 Logger.Log(FunctionType.BulkQuery, rp.SFTableInfo.TableName,
                     TableTaskType.Update, start, -1);
@@ -241,7 +240,7 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                         for (int i = 0; i < inReader.FieldCount; i++)
                         {
                             // Column names are lowercased here and uppercased at mapping time, so
-                            // the lookup in dicColumns1 does not depend on the CSV header's
+                            // the lookup in dicColumns does not depend on the CSV header's
                             // casing.
                             dt.Columns.Add(inReader.GetName(i).ToLower(), inReader.GetFieldType(i));
                         }
@@ -264,17 +263,17 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                             destCn.Open();
                         }
                         string destTable1 = rp.SFTableInfo.TableName;
-                        Dictionary<string, string> dicColumns1 = TableUtilities.GetDBCasedNames(destTable1, destCn);
+                        Dictionary<string, string> dicColumns = TableUtilities.GetDBCasedNames(destTable1, destCn);
                         SqlBulkCopy bulkCopy = new SqlBulkCopy(destCn);
 
                         try
                         {
                             for (int i = 0; i < dt.Columns.Count; i++)
                             {
-                                string colName1 = dt.Columns[i].ColumnName;
+                                string colName = dt.Columns[i].ColumnName;
                                 // Throws KeyNotFoundException if a CSV column has no matching
                                 // column in the local table.
-                                bulkCopy.ColumnMappings.Add(colName1, dicColumns1[colName1.ToUpper()]);
+                                bulkCopy.ColumnMappings.Add(colName, dicColumns[colName.ToUpper()]);
                             }
                             bulkCopy.DestinationTableName = String.Format("[{0}]", rp.SFTableInfo.TableName);
                             bulkCopy.BatchSize = rp.BatchSize;
@@ -290,7 +289,7 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
             }
             try
             {
-                File.Delete(bulkPath);
+                File.Delete(fileName);
             }
             catch
             { }

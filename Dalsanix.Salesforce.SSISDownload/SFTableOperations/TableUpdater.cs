@@ -82,11 +82,11 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                 else
                 { 
                     // Verify the query is within tolerance
-                    QueryResult table = rp.SalesForceConnection.SalesForceService.query(countquery);    
+                    QueryResult countResult = rp.SalesForceConnection.SalesForceService.query(countquery);    
                     int rowcount = 0;                
-                    if (table.size > 0)
+                    if (countResult.size > 0)
                     {
-                        rowcount = table.size;
+                        rowcount = countResult.size;
                     }
                     // A count equal to BulkRowCutoff still takes the standard API; only larger
                     // counts use bulk.
@@ -103,19 +103,17 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                     }
                 }
                 string UpdateTable = rp.SFTableInfo.GetStagingUpdateTableName();
-                bool isFirst = false;
+                bool needsComma = false;
                 StringBuilder UpdateCmd = new StringBuilder();
                 
                 UpdateCmd.AppendLine(string.Format("Update [{0}]", rp.SFTableInfo.TableName));
                 UpdateCmd.AppendLine(" SET ");
                 foreach (string column in rp.SFTableInfo.ColumnNames)
                 {
-                    // Despite its name, isFirst is true after the first column, so a comma goes
-                    // before every later column.
-                    if (isFirst)
+                    if (needsComma)
                         UpdateCmd.Append(",");
                     UpdateCmd.AppendLine(string.Format("{0} = {1}.{0}", column, UpdateTable));
-                    isFirst = true;
+                    needsComma = true;
                 }
                 UpdateCmd.AppendLine(" FROM " + UpdateTable);
                 // This only updates ids already in the destination. Staging rows with new ids are
@@ -209,7 +207,7 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                                 {
                                     csvData.AddDecimalOveride(col);
                                 }
-                                using (SqlBulkCopy destroy = new SqlBulkCopy(destinationConnection))
+                                using (SqlBulkCopy bulkCopy = new SqlBulkCopy(destinationConnection))
                                 {
                                     for (int counter = 0; counter < data.FieldCount; counter++)
                                     {
@@ -217,14 +215,14 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                                         // CSV headers are matched case-insensitively through the
                                         // upper-cased key. A header with no staging column throws
                                         // KeyNotFoundException.
-                                        destroy.ColumnMappings.Add(columnName, columns[columnName.ToUpper()]);
+                                        bulkCopy.ColumnMappings.Add(columnName, columns[columnName.ToUpper()]);
                                     }
 
                                     //start populating the table.
-                                    destroy.DestinationTableName = string.Format("[{0}]", stagingTableName);
-                                    destroy.BatchSize = rp.BatchSize;
-                                    destroy.BulkCopyTimeout = 0;
-                                    destroy.WriteToServer(data);
+                                    bulkCopy.DestinationTableName = string.Format("[{0}]", stagingTableName);
+                                    bulkCopy.BatchSize = rp.BatchSize;
+                                    bulkCopy.BulkCopyTimeout = 0;
+                                    bulkCopy.WriteToServer(data);
                                     Logger.Log(FunctionType.BulkLoad, rp.SFTableInfo.TableName, TableTaskType.Update, start, -1);
                                 }
                             }
