@@ -57,9 +57,7 @@ namespace Dalsanix.Salesforce.Tools
             m_SFService.Url = m_LoginResult.serverUrl;
 
             System.Text.RegularExpressions.Regex re = new System.Text.RegularExpressions.Regex(@"https://(.*)/services");
-            System.Text.RegularExpressions.Match m;
-
-            m = re.Match(m_SFService.Url);
+            System.Text.RegularExpressions.Match m = re.Match(m_SFService.Url);
             m_SFInstance = m.Groups[1].Value;
         }
 

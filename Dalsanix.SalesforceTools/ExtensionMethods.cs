@@ -27,14 +27,12 @@ namespace Dalsanix.SalesforceTools
             }
 
             // Id is null when no column is marked as identity.
-            var currentSobject = new sObject
+            return new sObject
             {
                 type = att.SObjectType,
                 Any = BuildLineItems(entity).ToArray(),
                 Id = GetIdentity(entity)
             };
-
-            return currentSobject;
         }
 
         private static string GetIdentity(ISalesforceEntity entity)
@@ -53,8 +51,7 @@ namespace Dalsanix.SalesforceTools
 
             object val = identityInfo.p.GetValue(entity, null);
             // A null identity value becomes an empty string, not null.
-            string id = val == null ? string.Empty : val.ToString();
-            return id;
+            return val == null ? string.Empty : val.ToString();
         }
 
         /// <summary>
@@ -66,8 +63,7 @@ namespace Dalsanix.SalesforceTools
             var doc = new XmlDocument();
             foreach (var prop in entity.GetType().GetProperties().Select(prop => new { prop, att = prop.GetCustomAttributes(typeof(SalesforceColumnAttribute), false).OfType<SalesforceColumnAttribute>().FirstOrDefault() }).Where(x => x.att != null))
             {
-                var propInfo = prop.prop;
-                string value = GetStringValue(entity, propInfo);
+                string value = GetStringValue(entity, prop.prop);
 
                 bool isBlank = string.IsNullOrEmpty(value);
                 // The default replaces only null or empty values. Whitespace is kept as it is.
@@ -106,23 +102,19 @@ namespace Dalsanix.SalesforceTools
             // DateTime? becomes empty, which lets a default apply.
             if (property.PropertyType == typeof(DateTime))
             {
-                var dt = (DateTime)valRaw;
-                return ToYYYYMMDD(dt);
+                return ToYYYYMMDD((DateTime)valRaw);
             }
             else if (property.PropertyType == typeof(DateTime?))
             {
-                var dt = (DateTime?)valRaw;
-                return ToYYYYMMDD(dt);
+                return ToYYYYMMDD((DateTime?)valRaw);
             }
 
-            string val = Convert.ToString(valRaw ?? string.Empty, CultureInfo.InvariantCulture);
-            return val;
+            return Convert.ToString(valRaw ?? string.Empty, CultureInfo.InvariantCulture);
         }
 
         public static string ToYYYYMMDD(this DateTime date)
         {
-            string result = date.Date.ToString(@"yyyy-MM-dd", CultureInfo.InvariantCulture);
-            return result;
+            return date.Date.ToString(@"yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
         public static string ToYYYYMMDD(this DateTime? date)

@@ -232,16 +232,14 @@ namespace Dalsanix.salesforceExtensions
             // With no columns no script is produced, since a create table with no columns would be
             // invalid.
             if (ColumnNames.Count > 0) {
-                string stagingTableName = GetStagingTableName();
-                return GetCreateTable(stagingTableName);
+                return GetCreateTable(GetStagingTableName());
             }
             return string.Empty;
         }
 
         public string GenerateCreateUpdateStagingTable() {
             if (ColumnNames.Count > 0) {
-                string stagingUpdateTableName = GetStagingUpdateTableName();
-                return GetCreateTable(stagingUpdateTableName);
+                return GetCreateTable(GetStagingUpdateTableName());
             }
             return string.Empty;
         }
@@ -323,13 +321,11 @@ namespace Dalsanix.salesforceExtensions
         /// clash.
         /// </summary>
         public string CreateIDIndexForDeleteTable() {
-            string tablename = GetTempTableName();
-            return String.Format("Create index ind_1 on {0}(id);", tablename);
+            return String.Format("Create index ind_1 on {0}(id);", GetTempTableName());
         }
 
         public string CreateIDIndexForUpdateTable() {
-            string tablename = GetStagingUpdateTableName();
-            return String.Format("Create index ind_1 on {0}(id);", tablename);
+            return String.Format("Create index ind_1 on {0}(id);", GetStagingUpdateTableName());
         }
 
         /// <summary>
@@ -396,8 +392,7 @@ namespace Dalsanix.salesforceExtensions
                 sb.AppendLine(fieldInfo.GetSqlServerCreateTableString());
             }
             sb.AppendLine(")");
-            string createTable = sb.ToString();
-            return createTable;
+            return sb.ToString();
         }
     }
 }

@@ -68,7 +68,7 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                     index.TableName = indexesDestination;
 
                     index.IsUnique = (bool)reader["is_unique"];
-                    index.Clustered = reader["type_desc"].ToString(); ;
+                    index.Clustered = reader["type_desc"].ToString();
                     index.DataSpaceName = reader["data_space_name"].ToString();
                     bool ignore_dup_key = (bool)reader["ignore_dup_key"];
                     int fill_factor = int.Parse(reader["fill_factor"].ToString());

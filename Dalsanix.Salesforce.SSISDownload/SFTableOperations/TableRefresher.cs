@@ -189,7 +189,7 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                 cmdInsert.CommandText = InsertStmt.ToString();
                 try
                 {
-                    int recsInserted = cmdInsert.ExecuteNonQuery();
+                    cmdInsert.ExecuteNonQuery();
                 }
                 catch
                 {
@@ -206,23 +206,22 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
         private static int UseBulkAPI(ReplicationParameter rp, SqlConnection Dest, SqlCommand cmd, string query,
             DateTime start, Dictionary<string, bool> Ids)
         {
-            ISalesForceConnection sfConn = rp.SalesForceConnection;
             string fileName = String.Format("{0}/{1}Refresh.csv", rp.BulkPath, rp.SFTableInfo.TableName);
             // Deletes any earlier file first so a leftover from a failed run is never read as this
             // download.
             if (File.Exists(fileName)) File.Delete(fileName);
-            SForceServiceExtensionMethods.ExecuteBlockingQuery(sfConn, rp.SFTableInfo.TableName,
+            SForceServiceExtensionMethods.ExecuteBlockingQuery(rp.SalesForceConnection, rp.SFTableInfo.TableName,
                 ConcurrencyMode.Parallel,
                 query,  // filters records to be downloaded
                 30000,
                 fileName);
-            using (TextReader reader = new StreamReader(fileName))
+            using (StreamReader reader = new StreamReader(fileName))
             {
                 Logger.Log(FunctionType.BulkQuery, rp.SFTableInfo.TableName,
                     TableTaskType.Update, start, -1);
-                string header = reader.ReadLine();
-                (reader as StreamReader).BaseStream.Position = 0;
-                (reader as StreamReader).DiscardBufferedData();
+                reader.ReadLine();
+                reader.BaseStream.Position = 0;
+                reader.DiscardBufferedData();
                 using (CsvReader csvReader = new CsvReader(reader, true))
                 {
                     using (CSVDataReaderAdapter csvAdapter = new CSVDataReaderAdapter(csvReader))
@@ -235,36 +234,33 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                             csvAdapter.AddDecimalOveride(decString);
                         }
 
-                        IDataReader inReader = csvAdapter;
                         DataTable dt = new DataTable();
-                        for (int i = 0; i < inReader.FieldCount; i++)
+                        for (int i = 0; i < csvAdapter.FieldCount; i++)
                         {
                             // Column names are lowercased here and uppercased at mapping time, so
                             // the lookup in dicColumns does not depend on the CSV header's
                             // casing.
-                            dt.Columns.Add(inReader.GetName(i).ToLower(), inReader.GetFieldType(i));
+                            dt.Columns.Add(csvAdapter.GetName(i).ToLower(), csvAdapter.GetFieldType(i));
                         }
 
-                        while (inReader.Read())
+                        while (csvAdapter.Read())
                         {
-                            if (!(Ids.ContainsKey(inReader["id"].ToString())))
+                            if (!(Ids.ContainsKey(csvAdapter["id"].ToString())))
                             {
-                                object[] values = new object[inReader.FieldCount];
-                                inReader.GetValues(values);
+                                object[] values = new object[csvAdapter.FieldCount];
+                                csvAdapter.GetValues(values);
                                 DataRow row = dt.NewRow();
                                 row.ItemArray = values;
                                 dt.Rows.Add(row);
                             }
                         }
 
-                        SqlConnection destCn = Dest;
-                        if (destCn.State != ConnectionState.Open)
+                        if (Dest.State != ConnectionState.Open)
                         {
-                            destCn.Open();
+                            Dest.Open();
                         }
-                        string destTable1 = rp.SFTableInfo.TableName;
-                        Dictionary<string, string> dicColumns = TableUtilities.GetDBCasedNames(destTable1, destCn);
-                        SqlBulkCopy bulkCopy = new SqlBulkCopy(destCn);
+                        Dictionary<string, string> dicColumns = TableUtilities.GetDBCasedNames(rp.SFTableInfo.TableName, Dest);
+                        SqlBulkCopy bulkCopy = new SqlBulkCopy(Dest);
 
                         try
                         {

@@ -147,7 +147,6 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
 
         private static int UseStandardAPI(ReplicationParameter rp, SqlConnection Dest, SqlCommand cmd, string query, DateTime start)
         {
-            int generatedRows;
             DataTable data = rp.SalesForceConnection.SalesForceService.GetDataTable(query, rp.SFTableInfo);
             Logger.Log(FunctionType.WebServiceGetTable, rp.SFTableInfo.TableName, TableTaskType.Update, start, data.Rows.Count);
 
@@ -161,28 +160,25 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                 bulkCopy.BatchSize = rp.BatchSize;
                 bulkCopy.WriteToServer(data);
             }
-            generatedRows = data.Rows.Count;
-            return generatedRows;
+            return data.Rows.Count;
         }
 
         private static int UseBulkAPI(ReplicationParameter rp, SqlConnection Dest, SqlCommand cmd, string query, DateTime start)
         {
-                ISalesForceConnection FC = rp.SalesForceConnection;
                 string fileName = string.Format("{0}{1}_Update.csv", rp.BulkPath, rp.SFTableInfo.TableName);
                 // Any file left at this path from an earlier run is removed before the query
                 // writes to it.
                 if (File.Exists(fileName))
                     File.Delete(fileName);
-                FC.ExecuteBlockingQuery(rp.SFTableInfo.TableName, ConcurrencyMode.Parallel, query, 30000, fileName);
+                rp.SalesForceConnection.ExecuteBlockingQuery(rp.SFTableInfo.TableName, ConcurrencyMode.Parallel, query, 30000, fileName);
                 Logger.Log(FunctionType.DownloadData, rp.SFTableInfo.TableName, TableTaskType.Update, start, -1);
                 // Get the records from the file and put it into the staging table.
                 using (StreamReader sr = new StreamReader(fileName))
                 {
                     Logger.Log(FunctionType.BulkQuery, rp.SFTableInfo.TableName, TableTaskType.Update, start, -1);
-                    string result = sr.ReadLine();
                     // The bulk API writes this text instead of CSV when nothing matches, and the
                     // staging table then stays empty.
-                    if (result != "Records not found for this query")
+                    if (sr.ReadLine() != "Records not found for this query")
                     {
                         // ReadLine has already buffered data past the first line, so both the
                         // stream position and the reader buffer are reset for CsvReader to start
@@ -193,25 +189,23 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                         {
                             using (CSVDataReaderAdapter csvData = new CSVDataReaderAdapter(sfData))
                             {
-                                IDataReader data = csvData;
-                                SqlConnection destinationConnection = Dest;
-                                if (destinationConnection.State != ConnectionState.Open)
+                                if (Dest.State != ConnectionState.Open)
                                 {
-                                    destinationConnection.Open();
+                                    Dest.Open();
                                 }
                                 string stagingTableName = rp.SFTableInfo.GetStagingUpdateTableName();
-                                Dictionary<string, string> columns = TableUtilities.GetDBCasedNames(stagingTableName, destinationConnection);
+                                Dictionary<string, string> columns = TableUtilities.GetDBCasedNames(stagingTableName, Dest);
                                 //Get the columns with Decimal data types
                                 List<string> decimalList = TableUtilities.GetDBDecimals(rp.SFTableInfo.TableName, Dest);
                                 foreach (string col in decimalList)
                                 {
                                     csvData.AddDecimalOveride(col);
                                 }
-                                using (SqlBulkCopy bulkCopy = new SqlBulkCopy(destinationConnection))
+                                using (SqlBulkCopy bulkCopy = new SqlBulkCopy(Dest))
                                 {
-                                    for (int counter = 0; counter < data.FieldCount; counter++)
+                                    for (int counter = 0; counter < csvData.FieldCount; counter++)
                                     {
-                                        string columnName = data.GetName(counter);
+                                        string columnName = csvData.GetName(counter);
                                         // CSV headers are matched case-insensitively through the
                                         // upper-cased key. A header with no staging column throws
                                         // KeyNotFoundException.
@@ -222,7 +216,7 @@ namespace Dalsanix.Salesforce.SSISDownload.SFTableOperations
                                     bulkCopy.DestinationTableName = string.Format("[{0}]", stagingTableName);
                                     bulkCopy.BatchSize = rp.BatchSize;
                                     bulkCopy.BulkCopyTimeout = 0;
-                                    bulkCopy.WriteToServer(data);
+                                    bulkCopy.WriteToServer(csvData);
                                     Logger.Log(FunctionType.BulkLoad, rp.SFTableInfo.TableName, TableTaskType.Update, start, -1);
                                 }
                             }
